@@ -444,7 +444,7 @@ namespace TorleNo
                 isHandled = false;
                 try
                 {
-                    if (message == WinAPI.WM_HOTKEY)
+                    if (message == HotkeyConstants.WM_HOTKEY_MSG_ID)
                     {
                         // For WM_HOTKEY, lParam packs the modifier flags and virtual key;
                         // IsPressed matches it against each registered hotkey.
@@ -1638,13 +1638,13 @@ namespace TorleNo
                 ah.aircraftId = HOTKEYS_KEY;
                 ah.hotkeys = new List<HotkeyConfig>();
 
-                ah.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.LAMP_ON, "Lamp on", (int)WinAPI.KeyModifiers.MOD_CONTROL, System.Windows.Forms.Keys.D1, 16384, Guid.Empty, "", -1, -1, -1, true));
-                ah.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.LAMP_OFF, "Lamp off", (int)WinAPI.KeyModifiers.MOD_CONTROL, System.Windows.Forms.Keys.D2, 16384, Guid.Empty, "", -1, -1, -1, true));
-                ah.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.LAMP_TOGGLE, "Lamp on/off toggle", (int)WinAPI.KeyModifiers.MOD_CONTROL, System.Windows.Forms.Keys.D3, 16384, Guid.Empty, "", -1, -1, -1, true));
-                ah.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.LAMP_FREEZE_TOGGLE, "Lamp position freeze", (int)WinAPI.KeyModifiers.MOD_CONTROL, System.Windows.Forms.Keys.D4, 16384, Guid.Empty, "", -1, -1, -1, true));
-                ah.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.LAMP_TYPE_TOGGLE, "Toggle lamp type", (int)WinAPI.KeyModifiers.MOD_CONTROL, System.Windows.Forms.Keys.D5, 16384, Guid.Empty, "", -1, -1, -1, true));
-                ah.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.LAMP_COLOR_TOGGLE, "Toggle light color", (int)WinAPI.KeyModifiers.MOD_CONTROL, System.Windows.Forms.Keys.D6, 16384, Guid.Empty, "", -1, -1, -1, true));
-                ah.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.LAMP_LOCATION_SWITCH, "Cycle locations", (int)WinAPI.KeyModifiers.MOD_CONTROL, System.Windows.Forms.Keys.D7, 16384, Guid.Empty, "", -1, -1, -1, true));
+                ah.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.LAMP_ON, "Lamp on", (int)HotkeyConstants.CTRL, System.Windows.Forms.Keys.D1, 16384, Guid.Empty, "", -1, -1, -1, true));
+                ah.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.LAMP_OFF, "Lamp off", (int)HotkeyConstants.CTRL, System.Windows.Forms.Keys.D2, 16384, Guid.Empty, "", -1, -1, -1, true));
+                ah.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.LAMP_TOGGLE, "Lamp on/off toggle", (int)HotkeyConstants.CTRL, System.Windows.Forms.Keys.D3, 16384, Guid.Empty, "", -1, -1, -1, true));
+                ah.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.LAMP_FREEZE_TOGGLE, "Lamp position freeze", (int)HotkeyConstants.CTRL, System.Windows.Forms.Keys.D4, 16384, Guid.Empty, "", -1, -1, -1, true));
+                ah.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.LAMP_TYPE_TOGGLE, "Toggle lamp type", (int)HotkeyConstants.CTRL, System.Windows.Forms.Keys.D5, 16384, Guid.Empty, "", -1, -1, -1, true));
+                ah.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.LAMP_COLOR_TOGGLE, "Toggle light color", (int)HotkeyConstants.CTRL, System.Windows.Forms.Keys.D6, 16384, Guid.Empty, "", -1, -1, -1, true));
+                ah.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.LAMP_LOCATION_SWITCH, "Cycle locations", (int)HotkeyConstants.CTRL, System.Windows.Forms.Keys.D7, 16384, Guid.Empty, "", -1, -1, -1, true));
                 hotkeyConfigs.acHotkeys.Add(ah);
             }
         }
