@@ -74,10 +74,10 @@ namespace TorleNo
                     cd.AddValue(line);
                     while ((line = file.ReadLine()) != null)
                     {
-                        // Any line containing '[' is taken as the next section's header. The
+                        // A line starting with '[' is taken as the next section's header. The
                         // finished camera is stored, and the header stays in line for the outer
                         // loop.
-                        if (line.Contains("["))
+                        if (line.Trim().StartsWith("["))
                         {
                             cameraDefinitions.Add(cd);
                             done = false;

@@ -36,6 +36,7 @@ namespace TorleNo.Tests
                     "// a user comment",
                     "[CameraDefinition.001]",
                     "Title = \"Pilot View\" // shown in the list",
+                    "InitialHotKey = 0 // was [F1]",
                     "Origin = virtual COCKPIT",
                     "InitialXyz = 0.5, 2, -1.25",
                     "InitialPbh = 10, 0, 270 ; looking left",
