@@ -148,7 +148,7 @@ namespace TorleNo
         public struct acDataStruct
         {
             public SIMCONNECT_DATA_XYZ eyepointPosition;
-            public long avatarMode;
+            public int avatarMode;
         }
 
         /// <summary>
@@ -503,13 +503,14 @@ namespace TorleNo
         }
 
         /// <summary>
-        /// Both lamp buttons are disabled because lamp calls need a live connection; Dispose errors
-        /// are ignored so the reference is always cleared.
+        /// Both lamp buttons are disabled and the lamp counts as off because lamp calls need a live
+        /// connection; Dispose errors are ignored so the reference is always cleared.
         /// </summary>
         private void ButtonDisconnect_Click(object sender, RoutedEventArgs e)
         {
             bLampOn.IsEnabled = false;
             bLampOff.IsEnabled = false;
+            lampActive = false;
             connectionTimer.Stop();
             if (simconnect != null)
             {
@@ -950,12 +951,12 @@ namespace TorleNo
         }
 
         /// <summary>
-        /// The reference is dropped without Dispose; with auto-connect on, the window closes
+        /// The connection is torn down as by Disconnect; with auto-connect on, the window closes
         /// together with the simulator.
         /// </summary>
         private void simconnect_OnRecvQuit(SimConnect sender, SIMCONNECT_RECV data)
         {
-            simconnect = null;
+            ButtonDisconnect_Click(null, null);
             if (Properties.Settings.Default.AutoConnect)
             {
                 this.Close();
