@@ -374,7 +374,7 @@ namespace TorleNo
                 string result = "";
                 if (source.Length > 0)
                 {
-                    foreach (string word in source.Split(' '))
+                    foreach (string word in source.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
                     {
                         result += word.Substring(0, 1).ToUpper();
                         result += word.Substring(1).ToLower() + " ";

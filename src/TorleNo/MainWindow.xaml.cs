@@ -172,8 +172,8 @@ namespace TorleNo
         private System.Windows.Threading.DispatcherTimer connectionTimer;
         private bool ledOn;
         /// <summary>
-        /// Failed connection attempts; more than 300 stop the timer, which at 750 ms per tick is
-        /// about 301 × 0.75 s ≈ 226 s of retrying.
+        /// Failed connection attempts since Connect was pressed; more than 300 end the attempt, which
+        /// at 750 ms per tick is about 301 × 0.75 s ≈ 226 s of retrying.
         /// </summary>
         private int errorTimeout = 0;
         private bool simpaused = false;
@@ -492,6 +492,7 @@ namespace TorleNo
         {
             if (simconnect == null)
             {
+                errorTimeout = 0;
                 connectionTimer.Start();
                 ButtonConnect.Header = "Disconnect";
             }
@@ -589,7 +590,7 @@ namespace TorleNo
             }
             if (errorTimeout > 300)
             {
-                connectionTimer.Stop();
+                ButtonDisconnect_Click(null, null);
                 MessageBox.Show("Unable to connect to simulator!" + Environment.NewLine + "Please try again!", "TorleNo");
             }
         }
@@ -1136,6 +1137,7 @@ namespace TorleNo
             {
                 Properties.Settings.Default.LampType1 = false;
                 LampObject = LampObject_Type2;
+                Properties.Settings.Default.LampColor = 0;
             }
             if (rbType1Red.IsChecked.Value)
             {
@@ -1496,11 +1498,15 @@ namespace TorleNo
         }
 
         /// <summary>
-        /// Rebuilds and registers the live hotkeys from the bindings the dialog may have changed,
-        /// then restarts joystick polling if any binding needs it.
+        /// Unregisters the old live hotkeys, rebuilds and registers them from the bindings the dialog
+        /// may have changed, then restarts joystick polling if any binding needs it.
         /// </summary>
         private void Hotkeydlg_Closed(object sender, EventArgs e)
         {
+            foreach (var hk in hotkeys)
+            {
+                hk.Unregister();
+            }
             hotkeys.Clear();
             if (selectedHotkeys != null && selectedHotkeys.hotkeys != null)
             {
