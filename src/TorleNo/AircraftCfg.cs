@@ -46,76 +46,82 @@ namespace TorleNo
             // Encoding.Default is used unless the file starts with a byte-order mark, because
             // detection is turned on.
             System.IO.StreamReader file = new System.IO.StreamReader(this.fileName, Encoding.Default, true);
-            string line = file.ReadLine();
-
-            while (line != null)
+            try
             {
-                // Whole-line comments outside a camera section go straight into body so they
-                // survive when the file is written again.
-                if (line.Trim().StartsWith("//") || line.Trim().StartsWith(";"))
+                string line = file.ReadLine();
+
+                while (line != null)
                 {
-                    body.Add(line);
-                    line = file.ReadLine();
-                    continue;
-                }
-                // done stays true unless the inner loop stops at the next section header. When it
-                // is false, line already holds that header and must be examined again without
-                // reading another line.
-                bool done = true;
-                CameraDefinition cd = null;
-                if (line.ToLower().Contains("cameradefinition"))
-                {
-                    // Example: "[CameraDefinition.003]" loses its brackets, is split on '.' and
-                    // gives id "003", which parses to 3 for maxNum. A header whose part after the
-                    // dot is not an integer makes Int32.Parse throw.
-                    cd = new CameraDefinition(line.Replace("[", "").Replace("]", "").Split('.')[1]);
-                    int num = Int32.Parse(cd.id);
-                    if (num > maxNum) { maxNum = num; }
-                    cd.AddValue(line);
-                    while ((line = file.ReadLine()) != null)
-                    {
-                        // A line starting with '[' is taken as the next section's header. The
-                        // finished camera is stored, and the header stays in line for the outer
-                        // loop.
-                        if (line.Trim().StartsWith("["))
-                        {
-                            cameraDefinitions.Add(cd);
-                            done = false;
-                            break;
-                        }
-                        // Trailing // and ; comments are cut off before the key is parsed. Lines
-                        // inside a camera section are never added to body.
-                        if (line.Contains("//"))
-                        {
-                            line = line.Substring(0, line.IndexOf("//"));
-                        }
-                        if (line.Contains(";"))
-                        {
-                            line = line.Substring(0, line.IndexOf(";"));
-                        }
-                        cd.AddValue(line);
-                    }
-                }
-                // At end of file inside a section there is no following header to store the last
-                // camera, so it is added here.
-                if (line == null && cd != null)
-                {
-                    cameraDefinitions.Add(cd);
-                }
-                if (line != null)
-                {
-                    // A line outside any camera section, including other section headers and their
-                    // keys, is kept in body and the next line is read.
-                    if (done)
+                    // Whole-line comments outside a camera section go straight into body so they
+                    // survive when the file is written again.
+                    if (line.Trim().StartsWith("//") || line.Trim().StartsWith(";"))
                     {
                         body.Add(line);
                         line = file.ReadLine();
-                        cd = null;
+                        continue;
+                    }
+                    // done stays true unless the inner loop stops at the next section header. When it
+                    // is false, line already holds that header and must be examined again without
+                    // reading another line.
+                    bool done = true;
+                    CameraDefinition cd = null;
+                    if (line.ToLower().Contains("cameradefinition"))
+                    {
+                        // Example: "[CameraDefinition.003]" loses its brackets, is split on '.' and
+                        // gives id "003", which parses to 3 for maxNum. A header whose part after the
+                        // dot is not an integer makes Int32.Parse throw; the finally block still
+                        // closes the file.
+                        cd = new CameraDefinition(line.Replace("[", "").Replace("]", "").Split('.')[1]);
+                        int num = Int32.Parse(cd.id);
+                        if (num > maxNum) { maxNum = num; }
+                        cd.AddValue(line);
+                        while ((line = file.ReadLine()) != null)
+                        {
+                            // A line starting with '[' is taken as the next section's header. The
+                            // finished camera is stored, and the header stays in line for the outer
+                            // loop.
+                            if (line.Trim().StartsWith("["))
+                            {
+                                cameraDefinitions.Add(cd);
+                                done = false;
+                                break;
+                            }
+                            // Trailing // and ; comments are cut off before the key is parsed. Lines
+                            // inside a camera section are never added to body.
+                            if (line.Contains("//"))
+                            {
+                                line = line.Substring(0, line.IndexOf("//"));
+                            }
+                            if (line.Contains(";"))
+                            {
+                                line = line.Substring(0, line.IndexOf(";"));
+                            }
+                            cd.AddValue(line);
+                        }
+                    }
+                    // At end of file inside a section there is no following header to store the last
+                    // camera, so it is added here.
+                    if (line == null && cd != null)
+                    {
+                        cameraDefinitions.Add(cd);
+                    }
+                    if (line != null)
+                    {
+                        // A line outside any camera section, including other section headers and their
+                        // keys, is kept in body and the next line is read.
+                        if (done)
+                        {
+                            body.Add(line);
+                            line = file.ReadLine();
+                            cd = null;
+                        }
                     }
                 }
             }
-
-            file.Close();
+            finally
+            {
+                file.Close();
+            }
 
             //Now create Category objects
             foreach(CameraDefinition cd in cameraDefinitions)
