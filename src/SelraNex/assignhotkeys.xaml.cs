@@ -383,7 +383,7 @@ namespace SelraNex
 
         /// <summary>
         /// Leaves capture without saving and restores the current row from the snapshot taken by
-        /// Clear; it does nothing outside capture mode.
+        /// Clear, registering and saving it again; it does nothing outside capture mode.
         /// </summary>
         private void bCancelKeyMod_Click(object sender, RoutedEventArgs e)
         {
@@ -395,7 +395,15 @@ namespace SelraNex
                 bCancelKeyMod.IsEnabled = false;
                 if (dgvKeydefs.CurrentItem != null)
                 {
-                    ((GlobalHotkey)dgvKeydefs.CurrentItem).Reset();
+                    GlobalHotkey temphk = (GlobalHotkey)dgvKeydefs.CurrentItem;
+                    temphk.Reset();
+                    // Capture unregistered the binding and cleared its saved entry, so a restored
+                    // binding is registered and saved again, as Save does.
+                    if (temphk.GetKey() != 0 || temphk.IsJoystickButton())
+                    {
+                        temphk.Register();
+                        MainWindow.Instance.AddOrUpdateHotkey(temphk);
+                    }
                 }
                 MainWindow.Instance.InitActiveJoysticks();
             }

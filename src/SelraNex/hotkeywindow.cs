@@ -91,6 +91,7 @@ namespace SelraNex
         int oldjoystickButton;
         int oldjoystickPovControl;
         int oldjoystickPovDirection;
+        bool oldisSimKey;
 
         /// <summary>
         /// Shared converter for getSzInputDefinition; Assigned creates its own each time.
@@ -180,13 +181,12 @@ namespace SelraNex
         }
 
         /// <summary>
-        /// Begins an edit: it copies the binding into the old* fields, unregisters it, and blanks
-        /// every field. isSimKey is set false first and is not part of the snapshot, so Reset does
-        /// not restore it.
+        /// Begins an edit: it copies the binding, sim-key flag included, into the old* fields,
+        /// unregisters it while the fields still describe it, and blanks every field.
         /// </summary>
         public void Clear()
         {
-            isSimKey = false;
+            oldisSimKey = isSimKey;
             oldmodifier = this.modifier;
             oldkey = this.key;
             oldjoystickGuid = joystickGuid;
@@ -195,6 +195,7 @@ namespace SelraNex
             oldjoystickPovControl = joystickPovControl;
             oldjoystickPovDirection = joystickPovDirection;
             Unregister();
+            isSimKey = false;
             modifier = HotkeyConstants.NOMOD;
             key = 0;
             joystickGuid = Guid.Empty;
@@ -256,6 +257,7 @@ namespace SelraNex
             this.joystickButton = oldjoystickButton;
             this.joystickPovControl = oldjoystickPovControl;
             this.joystickPovDirection = oldjoystickPovDirection;
+            this.isSimKey = oldisSimKey;
             Notify();
         }
 

@@ -1577,7 +1577,8 @@ namespace TorleNo
 
         /// <summary>
         /// Bindings are cleared rather than removed, so each action keeps its slot in both lists
-        /// and in the saved file.
+        /// and in the saved file. A live hotkey that is hks itself was already cleared by its
+        /// caller, and clearing it again would overwrite the snapshot that Cancel restores.
         /// </summary>
         public void DeleteHotkey(GlobalHotkey hks)
         {
@@ -1590,7 +1591,7 @@ namespace TorleNo
             {
                 if (ghk.hkaction == hks.hkaction)
                 {
-                    ghk.Clear();
+                    if (ghk != hks) { ghk.Clear(); }
                     break;
                 }
             }
