@@ -140,7 +140,9 @@ namespace SelraNex
             {
                 System.Console.WriteLine(((GlobalHotkey)dgvKeydefs.CurrentItem).Action);
                 System.Console.WriteLine(dgvKeydefs.SelectedIndex + "");
-                if (selectedHotkey == null) { selectedHotkey = (GlobalHotkey)dgvKeydefs.CurrentItem; }
+                // Outside capture the clicked row is the target, even if Cancel or the context
+                // menu left another row in selectedHotkey.
+                if (selectedHotkey == null || !assignKeys) { selectedHotkey = (GlobalHotkey)dgvKeydefs.CurrentItem; }
                 // Trace: if nothing is being captured, this call enters capture mode and
                 // assignKeys becomes true, so the block below is skipped. If a capture was
                 // running, this call saves it and clears selectedHotkey and assignKeys, and the
@@ -176,14 +178,16 @@ namespace SelraNex
                         // binding.
                         if (!selectedHotkey.IsJoystickButton()) { selectedHotkey.Unregister(); }
                         selectedHotkey.SetJoystick(aj.joystick.Information.InstanceGuid, aj.joystick.Information.InstanceName, buttonIndex);
-                        // Clears the key, modifier and button of every other row whose assignment
-                        // now equals this one, so one input triggers one action.
+                        // Clears, unregisters and deletes every other row whose assignment now
+                        // equals this one, so one input triggers one action.
                         for (int i = 0; i < hotkeys.Count; i++)
                         {
                             if (hotkeys[i] != selectedHotkey)
                             {
                                 if (hotkeys[i].AssignmentEquals(selectedHotkey))
                                 {
+                                    hotkeys[i].Clear();
+                                    MainWindow.Instance.DeleteHotkey(hotkeys[i]);
                                     hotkeys[i].SetModifier(HotkeyConstants.NOMOD);
                                     hotkeys[i].SetKey(Keys.None);
                                     hotkeys[i].SetJoystick(Guid.Empty, "", (int)-1);
@@ -217,6 +221,8 @@ namespace SelraNex
                             {
                                 if (hotkeys[i].AssignmentEquals(outhk))
                                 {
+                                    hotkeys[i].Clear();
+                                    MainWindow.Instance.DeleteHotkey(hotkeys[i]);
                                     hotkeys[i].SetModifier(HotkeyConstants.NOMOD);
                                     hotkeys[i].SetKey(Keys.None);
                                     hotkeys[i].SetJoystick(Guid.Empty, "", (int)-1);
@@ -303,6 +309,8 @@ namespace SelraNex
                     {
                         if (hotkeys[i].AssignmentEquals(temphk))
                         {
+                            hotkeys[i].Clear();
+                            MainWindow.Instance.DeleteHotkey(hotkeys[i]);
                             hotkeys[i].SetModifier(HotkeyConstants.NOMOD);
                             hotkeys[i].SetKey(Keys.None);
                             hotkeys[i].SetJoystick(Guid.Empty, "", (int)-1);
@@ -423,7 +431,8 @@ namespace SelraNex
             if (!assignKeys || selectedHotkey == null) { return; }
             // Edits the grid's current item and relies on that being the row capture started on.
             GlobalHotkey temphk = (GlobalHotkey)dgvKeydefs.CurrentItem;
-            System.Windows.Input.Key key = e.Key;
+            // With Alt held, WPF reports Key.System and gives the real key in SystemKey.
+            System.Windows.Input.Key key = e.Key == System.Windows.Input.Key.System ? e.SystemKey : e.Key;
             switch (key)
             {
                 case System.Windows.Input.Key.LeftCtrl:
@@ -471,7 +480,9 @@ namespace SelraNex
                 default:
                     // Converts the WPF key to a Win32 virtual-key code so it fits the Windows
                     // Forms Keys value stored in GlobalHotkey.
-                    temphk.SetKey((Keys)System.Windows.Input.KeyInterop.VirtualKeyFromKey(e.Key));
+                    temphk.SetKey((Keys)System.Windows.Input.KeyInterop.VirtualKeyFromKey(key));
+                    // Handled, so an arrow, Enter or Tab does not also move the grid's row or focus.
+                    e.Handled = true;
                     break;
             }
             // Same clash sweep as in the joystick path, run after every key, including Delete.
@@ -481,6 +492,8 @@ namespace SelraNex
                 {
                     if (hotkeys[i].AssignmentEquals(temphk))
                     {
+                        hotkeys[i].Clear();
+                        MainWindow.Instance.DeleteHotkey(hotkeys[i]);
                         hotkeys[i].SetModifier(HotkeyConstants.NOMOD);
                         hotkeys[i].SetKey(Keys.None);
                         hotkeys[i].SetJoystick(Guid.Empty, "", (int)-1);
