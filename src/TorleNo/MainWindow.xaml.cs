@@ -268,7 +268,7 @@ namespace TorleNo
         /// Set before a non-repeating joystick action and cleared at the end of CallKeyAction;
         /// while it is set, further joystick actions are skipped.
         /// </summary>
-        private bool jostickActionInProgress;
+        private bool joystickActionInProgress;
         #endregion
 
         #region GUI
@@ -1285,11 +1285,11 @@ namespace TorleNo
                             if (aj.ghk.Repeat() || aj.activeButton != jbut)
                             {
                                 aj.activeButton = jbut;
-                                if (!jostickActionInProgress)
+                                if (!joystickActionInProgress)
                                 {
                                     if (!aj.ghk.Repeat())
                                     {
-                                        jostickActionInProgress = true;
+                                        joystickActionInProgress = true;
                                     }
                                     CallKeyAction(aj.ghk.hkaction);
                                 }
@@ -1321,11 +1321,11 @@ namespace TorleNo
                                 }
                             }
                             aj.activeButton = aj.ghk.GetJoystickPovDirection();
-                            if (!jostickActionInProgress)
+                            if (!joystickActionInProgress)
                             {
                                 if (!aj.ghk.Repeat())
                                 {
-                                    jostickActionInProgress = true;
+                                    joystickActionInProgress = true;
                                 }
                                 CallKeyAction(aj.ghk.hkaction);
                             }
@@ -1482,7 +1482,7 @@ namespace TorleNo
             }
             // Cleared after every action, so the joystick guard lasts only for the duration of one
             // call.
-            jostickActionInProgress = false;
+            joystickActionInProgress = false;
         }
         /// <summary>
         /// Joystick polling stops so the modal dialog can capture input. Closing the dialog
