@@ -190,7 +190,7 @@ namespace SelraNex
                                     MainWindow.Instance.DeleteHotkey(hotkeys[i]);
                                     hotkeys[i].SetModifier(HotkeyConstants.NOMOD);
                                     hotkeys[i].SetKey(Keys.None);
-                                    hotkeys[i].SetJoystick(Guid.Empty, "", (int)-1);
+                                    hotkeys[i].SetJoystick(Guid.Empty, "", -1);
                                 }
                             }
                         }
@@ -225,7 +225,7 @@ namespace SelraNex
                                     MainWindow.Instance.DeleteHotkey(hotkeys[i]);
                                     hotkeys[i].SetModifier(HotkeyConstants.NOMOD);
                                     hotkeys[i].SetKey(Keys.None);
-                                    hotkeys[i].SetJoystick(Guid.Empty, "", (int)-1);
+                                    hotkeys[i].SetJoystick(Guid.Empty, "", -1);
                                 }
                             }
                         }
@@ -295,7 +295,7 @@ namespace SelraNex
                     case Keys.Delete:
                         temphk.SetModifier(HotkeyConstants.NOMOD);
                         temphk.SetKey(Keys.None);
-                        temphk.SetJoystick(Guid.Empty, "", (int)-1);
+                        temphk.SetJoystick(Guid.Empty, "", -1);
                         break;
                     // Any non-modifier key becomes the key and keeps the modifier already
                     // collected.
@@ -313,7 +313,7 @@ namespace SelraNex
                             MainWindow.Instance.DeleteHotkey(hotkeys[i]);
                             hotkeys[i].SetModifier(HotkeyConstants.NOMOD);
                             hotkeys[i].SetKey(Keys.None);
-                            hotkeys[i].SetJoystick(Guid.Empty, "", (int)-1);
+                            hotkeys[i].SetJoystick(Guid.Empty, "", -1);
                         }
                     }
                 }
@@ -475,7 +475,7 @@ namespace SelraNex
                 case System.Windows.Input.Key.Delete:
                     temphk.SetModifier(HotkeyConstants.NOMOD);
                     temphk.SetKey(Keys.None);
-                    temphk.SetJoystick(Guid.Empty, "", (int)-1);
+                    temphk.SetJoystick(Guid.Empty, "", -1);
                     break;
                 default:
                     // Converts the WPF key to a Win32 virtual-key code so it fits the Windows
@@ -496,7 +496,7 @@ namespace SelraNex
                         MainWindow.Instance.DeleteHotkey(hotkeys[i]);
                         hotkeys[i].SetModifier(HotkeyConstants.NOMOD);
                         hotkeys[i].SetKey(Keys.None);
-                        hotkeys[i].SetJoystick(Guid.Empty, "", (int)-1);
+                        hotkeys[i].SetJoystick(Guid.Empty, "", -1);
                     }
                 }
             }

@@ -388,7 +388,7 @@ namespace SelraNex
         /// </summary>
         public bool Repeat()
         {
-            if (repeat == 0)
+            if (repeat == HotkeyConstants.REPEAT)
             {
                 return true;
             }

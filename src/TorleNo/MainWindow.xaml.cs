@@ -1646,13 +1646,13 @@ namespace TorleNo
                 ah.aircraftId = HOTKEYS_KEY;
                 ah.hotkeys = new List<HotkeyConfig>();
 
-                ah.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.LAMP_ON, "Lamp on", (int)HotkeyConstants.CTRL, System.Windows.Forms.Keys.D1, 16384, Guid.Empty, "", -1, -1, -1, true));
-                ah.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.LAMP_OFF, "Lamp off", (int)HotkeyConstants.CTRL, System.Windows.Forms.Keys.D2, 16384, Guid.Empty, "", -1, -1, -1, true));
-                ah.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.LAMP_TOGGLE, "Lamp on/off toggle", (int)HotkeyConstants.CTRL, System.Windows.Forms.Keys.D3, 16384, Guid.Empty, "", -1, -1, -1, true));
-                ah.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.LAMP_FREEZE_TOGGLE, "Lamp position freeze", (int)HotkeyConstants.CTRL, System.Windows.Forms.Keys.D4, 16384, Guid.Empty, "", -1, -1, -1, true));
-                ah.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.LAMP_TYPE_TOGGLE, "Toggle lamp type", (int)HotkeyConstants.CTRL, System.Windows.Forms.Keys.D5, 16384, Guid.Empty, "", -1, -1, -1, true));
-                ah.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.LAMP_COLOR_TOGGLE, "Toggle light color", (int)HotkeyConstants.CTRL, System.Windows.Forms.Keys.D6, 16384, Guid.Empty, "", -1, -1, -1, true));
-                ah.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.LAMP_LOCATION_SWITCH, "Cycle locations", (int)HotkeyConstants.CTRL, System.Windows.Forms.Keys.D7, 16384, Guid.Empty, "", -1, -1, -1, true));
+                ah.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.LAMP_ON, "Lamp on", HotkeyConstants.CTRL, System.Windows.Forms.Keys.D1, HotkeyConstants.NOREPEAT, Guid.Empty, "", -1, -1, -1, true));
+                ah.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.LAMP_OFF, "Lamp off", HotkeyConstants.CTRL, System.Windows.Forms.Keys.D2, HotkeyConstants.NOREPEAT, Guid.Empty, "", -1, -1, -1, true));
+                ah.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.LAMP_TOGGLE, "Lamp on/off toggle", HotkeyConstants.CTRL, System.Windows.Forms.Keys.D3, HotkeyConstants.NOREPEAT, Guid.Empty, "", -1, -1, -1, true));
+                ah.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.LAMP_FREEZE_TOGGLE, "Lamp position freeze", HotkeyConstants.CTRL, System.Windows.Forms.Keys.D4, HotkeyConstants.NOREPEAT, Guid.Empty, "", -1, -1, -1, true));
+                ah.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.LAMP_TYPE_TOGGLE, "Toggle lamp type", HotkeyConstants.CTRL, System.Windows.Forms.Keys.D5, HotkeyConstants.NOREPEAT, Guid.Empty, "", -1, -1, -1, true));
+                ah.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.LAMP_COLOR_TOGGLE, "Toggle light color", HotkeyConstants.CTRL, System.Windows.Forms.Keys.D6, HotkeyConstants.NOREPEAT, Guid.Empty, "", -1, -1, -1, true));
+                ah.hotkeys.Add(new HotkeyConfig(HOTKEY_ACTION.LAMP_LOCATION_SWITCH, "Cycle locations", HotkeyConstants.CTRL, System.Windows.Forms.Keys.D7, HotkeyConstants.NOREPEAT, Guid.Empty, "", -1, -1, -1, true));
                 hotkeyConfigs.acHotkeys.Add(ah);
             }
         }
