@@ -18,17 +18,17 @@ namespace TorleNo
         /// </summary>
         /// <param name="startPoint">Known point of origin</param>
         /// <param name="initialBearingDegrees">Initial bearing in degrees away from startpoint, 0 - 360</param>
-        /// <param name="distanceMiles">Distance to go away from the point of origin</param>
+        /// <param name="distanceNauticalMiles">Distance in nautical miles to go away from the point of origin</param>
         /// <returns></returns>
-        public static GeoLocation FindPointAtDistanceFrom(GeoLocation startPoint, double initialBearingDegrees, double distanceMiles)
+        public static GeoLocation FindPointAtDistanceFrom(GeoLocation startPoint, double initialBearingDegrees, double distanceNauticalMiles)
         {
-            // distanceMiles is used as nautical miles: it is divided by an earth radius of 3440
+            // distanceNauticalMiles is divided by an earth radius of 3440
             // nm, and the feet overload passes feet / NmInFeet. Example: from (0, 0) with bearing
             // 90 and 60 nm, distRad is about 0.01744, which gives about 0.9994 degrees of
             // longitude east.
             double bearingRadians = DegreesToRadians(initialBearingDegrees);
 
-            double distRad = distanceMiles / 3440.0; // Earth's radius in nm
+            double distRad = distanceNauticalMiles / 3440.0; // Earth's radius in nm
             double sinDistRad = Math.Sin(distRad);
             double cosDistRad = Math.Cos(distRad);
 
@@ -103,10 +103,10 @@ namespace TorleNo
             // This is the horizontal distance in feet, combined with the altitude difference as a
             // right triangle. For example, 3000 ft across and 4000 ft of altitude give 5000 ft,
             // assuming altitude is in feet.
-            double distDeg = distanceFeet(loc1.Latitude, loc1.Longitude, loc2.Latitude, loc2.Longitude); //distance in degrees
+            double distFeet = distanceFeet(loc1.Latitude, loc1.Longitude, loc2.Latitude, loc2.Longitude);
             double distAlt = Math.Abs(loc1.Altitude - loc2.Altitude);
 
-            return Math.Sqrt(distDeg * distDeg + distAlt * distAlt);
+            return Math.Sqrt(distFeet * distFeet + distAlt * distAlt);
         }
         public static double NmInFeet = 6076.12;
 
