@@ -479,7 +479,7 @@ namespace TorleNo
             {
                 if (initialXyz != null)
                 {
-                    string init = initialXyz ?? "";
+                    string init = initialXyz;
                     if (init.Contains("//"))
                     {
                         init = init.Substring(0, init.IndexOf("//")).Trim();
@@ -491,7 +491,7 @@ namespace TorleNo
                 }
                 if (initialPbh != null)
                 {
-                    string init = initialPbh ?? "";
+                    string init = initialPbh;
                     if (init.Contains("//"))
                     {
                         init = init.Substring(0, init.IndexOf("//")).Trim();
@@ -514,7 +514,7 @@ namespace TorleNo
             numberFormat = culture.NumberFormat;
             if (initialXyz != null)
             {
-                string init = initialXyz ?? "";
+                string init = initialXyz;
                 if (init.Contains("//"))
                 {
                     init = init.Substring(0, init.IndexOf("//")).Trim();

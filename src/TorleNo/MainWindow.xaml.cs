@@ -382,7 +382,6 @@ namespace TorleNo
             // Every device class is enumerated; a device that cannot be opened as a Joystick
             // throws and is skipped by the empty catch.
             directInput = new DirectInput();
-            var devFlags = Enum.GetValues(typeof(DeviceEnumerationFlags));
             foreach (DeviceType cls in Enum.GetValues(typeof(DeviceType)))
             {
                 foreach (var device in directInput.GetDevices(cls, DeviceEnumerationFlags.AttachedOnly))
